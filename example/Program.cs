@@ -14,7 +14,7 @@ foreach (ParameterDescription p in parameters)
 {
     Console.WriteLine($"{p.Name}: address {p.Address}, access level {p.AccessLevel}, read {p.Read}, write {p.Write}, " +
         $"scale {p.Scale}, units {p.Units}, fault indicator {p.FaultIndicator}");
-    if (p.BitField != null)
+    if (p.BitField?.Count > 0)
         Console.WriteLine("  bits: " + string.Join(", ", p.BitField));
     if (p.WatchdogValues != null)
         Console.WriteLine($"  watchdog on {p.WatchdogValues.OnValue}, off {p.WatchdogValues.OffValue}");

@@ -65,6 +65,11 @@ namespace Peak.Can.Basic
         private static readonly Dictionary<(uint node, int index, byte subIndex), byte[]> nodeValues =
             new Dictionary<(uint, int, byte), byte[]>();
 
+        private static bool IsOpen(byte channel)
+        {
+            return channel == PCAN_USBBUS1 && open;
+        }
+
         public static TPCANStatus GetValue(byte channel, TPCANParameter parameter, out uint value, uint bufferLength)
         {
             // 0 means not available: another handle, or the channel is open already.
@@ -82,7 +87,7 @@ namespace Peak.Can.Basic
 
         public static TPCANStatus Uninitialize(byte channel)
         {
-            if (channel != PCAN_USBBUS1 || !open)
+            if (!IsOpen(channel))
                 return TPCANStatus.PCAN_ERROR_NOT_OPEN;
             open = false;
             received.Clear();
@@ -93,7 +98,7 @@ namespace Peak.Can.Basic
 
         public static TPCANStatus FilterMessages(byte channel, uint fromID, uint toID, TPCANMode mode)
         {
-            if (channel != PCAN_USBBUS1 || !open)
+            if (!IsOpen(channel))
                 return TPCANStatus.PCAN_ERROR_NOT_OPEN;
             filterFrom = fromID;
             filterTo = toID;
@@ -104,7 +109,7 @@ namespace Peak.Can.Basic
         {
             message = new TPCANMsg();
             timestamp = new TPCANTimestamp();
-            if (channel != PCAN_USBBUS1 || !open)
+            if (!IsOpen(channel))
                 return TPCANStatus.PCAN_ERROR_NOT_OPEN;
             if (received.Count == 0)
                 return TPCANStatus.PCAN_ERROR_QUEUE_EMPTY;
@@ -114,7 +119,7 @@ namespace Peak.Can.Basic
 
         public static TPCANStatus Write(byte channel, ref TPCANMsg message)
         {
-            if (channel != PCAN_USBBUS1 || !open)
+            if (!IsOpen(channel))
                 return TPCANStatus.PCAN_ERROR_NOT_OPEN;
 
             uint node = message.ID - 0x600;
