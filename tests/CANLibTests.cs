@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using System.Linq;
 using Xunit;
 
 // The Peak.Can.Basic stand-in keeps its channel and nodes in static state, so every CANLib test
@@ -105,8 +104,12 @@ public class CANLibTests
 
             Assert.True(can.SendSDOData(Node, 0x4000, 2, 0x0102));
 
-            Assert.Equal(new byte[] { 0x2B, 0x00, 0x40, 0x02, 0x02, 0x01, 0, 0 }, sent.Take(8));
+            Assert.Equal(new byte[] { 0x2B, 0x00, 0x40, 0x02, 0x02, 0x01, 0, 0 }, sent);
             Assert.Equal(new byte[] { 0x60, 0x00, 0x40, 0x02, 0, 0, 0, 0 }, received);
+
+            sent.Clear();
+            Assert.True(can.GetSDOData(Node, 0x4000, 2, out short data));
+            Assert.Equal(new byte[] { 0x40, 0x00, 0x40, 0x02, 0, 0, 0, 0 }, sent);
         }
     }
 }

@@ -160,15 +160,6 @@ namespace CANLib
 
             // Target ID is the node id plus 1536 (0x600), so node 5 is addressed as 0x605.
             WriteMessage(id+1536, msg);
-
-            foreach (byte element in msg)
-            {
-                CANCommEventArgs args = new CANCommEventArgs();
-
-                args.commByte = element;
-                args.txByte = true;
-                OnCANCommActivity(args);
-            }
             // Waits for the reply to arrive; the result only says whether any frame was queued,
             // not what it contains.
             Thread.Sleep(50);
@@ -185,15 +176,6 @@ namespace CANLib
             msg[3] = (byte)(subIndex & 0xFF);
 
             WriteMessage(id + 1536, msg);
-
-            foreach (byte element in msg)
-            {
-                CANCommEventArgs args = new CANCommEventArgs();
-
-                args.commByte = element;
-                args.txByte = true;
-                OnCANCommActivity(args);
-            }
 
             Thread.Sleep(50);
        
