@@ -7,7 +7,6 @@
  * releases it.
  */
 using System;
-using System.Linq;
 using Peak.Can.Basic;
 using System.Threading;
 
@@ -105,8 +104,7 @@ namespace CANLib
             TPCANMsg msg;
             TPCANStatus status;
             TPCANTimestamp tsmp;
-            TPCANMsg? lastmsg;
-            lastmsg = new TPCANMsg?();
+            TPCANMsg? lastmsg = null;
 
             // Reads until the status is no longer OK (queue empty or error), keeping only the
             // newest frame; earlier frames are dropped without being reported.
@@ -116,7 +114,7 @@ namespace CANLib
                 if (status == TPCANStatus.PCAN_ERROR_OK)
                 {
                    
-                    lastmsg = new TPCANMsg?(msg);
+                    lastmsg = msg;
                 }
             } while (status == TPCANStatus.PCAN_ERROR_OK);
 
@@ -163,7 +161,7 @@ namespace CANLib
             // Waits for the reply to arrive; the result only says whether any frame was queued,
             // not what it contains.
             Thread.Sleep(50);
-            TPCANMsg message; return ReadMessageQueue(out message);
+            return ReadMessageQueue(out _);
         }
 
         public bool GetSDOData (uint id, int index, int subIndex, out short data)
